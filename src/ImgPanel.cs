@@ -76,6 +76,8 @@ namespace ProView {
 					if ( zoomFit ) {
 						splitter.Panel1.AutoScroll = false;
 						SetScale( 0.0f );
+						if ( img != null && !InitializeBuffer() )
+							Buffer();
 					}
 					else {
 						splitter.Panel1.AutoScroll = true;
@@ -335,6 +337,8 @@ namespace ProView {
 				pt.Y = (int)( rect.Y * scale );
 			}
 			splitter.UpdateScrollPosition( pt );
+			if ( !InitializeBuffer() )
+				Buffer();
 		}
 
 		/// <summary>

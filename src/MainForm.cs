@@ -119,7 +119,7 @@ public class MainForm : System.Windows.Forms.Form {
 	
 		current = new ImgLoader(file);
 		ImgLoader.TiffError error = current.Open();
-		if(error == ImgLoader.TiffError.OK) {
+		if(error == ImgLoader.TiffError.None) {
 			Sheet.AddRow(current);
 		} else {
 			MessageBox.Show("Error: "+error.ToString()+"\n\n"+file);
