@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using BitMiracle.LibTiff.Classic;
 using Xunit;
 
