@@ -92,8 +92,12 @@ namespace ProView {
 					return TiffError.PhotometricNoSupport;
 
 				fv = tif.GetField( TiffTag.XRESOLUTION );
+				if ( fv == null )
+					return TiffError.Unreadable;
 				xRes = fv[0].ToFloat();
 				fv = tif.GetField( TiffTag.YRESOLUTION );
+				if ( fv == null )
+					return TiffError.Unreadable;
 				yRes = fv[0].ToFloat();
 
 				minIsWhite = photometric == Photometric.MINISWHITE;

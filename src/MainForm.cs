@@ -117,19 +117,19 @@ public class MainForm : System.Windows.Forms.Form {
 			}
 		}
 	
-		current = new ImgLoader(file);
-		ImgLoader.TiffError error = current.Open();
+		ImgLoader img = new ImgLoader(file);
+		ImgLoader.TiffError error = img.Open();
 		if(error == ImgLoader.TiffError.None) {
-			Sheet.AddRow(current);
+			Sheet.AddRow(img);
 		} else {
 			MessageBox.Show("Error: "+error.ToString()+"\n\n"+file);
 		}
 	}
 	
 	public void SetCurrentImage(ImgLoader img) {
-		// Needs current to be set, so AddImage must run first; the old image is unloaded before
-		// the new one loads.
-		current.Unload();
+		// The old image, if any, is unloaded before the new one loads.
+		if(current != null)
+			current.Unload();
 		
 		current = img;
 		current.Load();

@@ -104,7 +104,7 @@ namespace ProView {
 						try {
 							File.Move( img.FullPath, newFilePath );
 						}
-						catch ( IOException ex ) {
+						catch ( Exception ex ) when ( ex is IOException || ex is UnauthorizedAccessException ) {
 							MessageBox.Show( "The file could not be renamed.\n\nOld file name:\n" + img.FileName + "\n\nNew file name:\n" + newFilePath + "\n\n" + ex.Message, "Error Renaming File", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1 );
 						}
 						finally {

@@ -49,9 +49,12 @@ namespace ProView {
 			Assert.Equal( 255, DrawnAt( f, 425, 550 ) );
 			Assert.Equal( 0, DrawnAt( f, 250, 550 ) );
 
+			// A file added while a.tif is shown must not keep a.tif from being unloaded.
+			f.AddImage( Page( "c.tif", Photometric.MINISBLACK, 100, 100 ) );
 			f.Sheet.CurrentCell = f.Sheet[0, 0];
 			typeof( Control ).GetMethod( "ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance ).Invoke( f.Sheet, new object[] { new Message(), Keys.Return } );
 			Assert.Equal( new[] { "b.tif", "115.13KB", "300x150 dpi", Percent( f ) }, Labels( f ) );
+			Assert.Null( ( (ImgLoader)f.Sheet["reference", 0].Value ).Bits );
 		}
 
 		[Fact]

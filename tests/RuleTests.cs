@@ -17,6 +17,7 @@ namespace ProView {
 			Assert.Equal( ImgLoader.TiffError.BppNoSupport, new ImgLoader( Page( "gray.tif", Photometric.MINISBLACK, 200, 200, 8 ) ).Open() );
 			Assert.Equal( ImgLoader.TiffError.PhotometricNoSupport, new ImgLoader( Page( "rgb.tif", Photometric.RGB, 200, 200 ) ).Open() );
 			Assert.Equal( ImgLoader.TiffError.Unreadable, new ImgLoader( Path.Combine( dir, "text.tif" ) ).Open() );
+			Assert.Equal( ImgLoader.TiffError.Unreadable, new ImgLoader( Page( "nores.tif", Photometric.MINISBLACK, 0, 0 ) ).Open() );
 		}
 
 		[Fact]

@@ -57,9 +57,12 @@ namespace ProView {
 				tif.SetField( TiffTag.PHOTOMETRIC, photometric );
 				tif.SetField( TiffTag.PLANARCONFIG, PlanarConfig.CONTIG );
 				tif.SetField( TiffTag.ROWSPERSTRIP, h );
-				tif.SetField( TiffTag.XRESOLUTION, xRes );
-				tif.SetField( TiffTag.YRESOLUTION, yRes );
-				tif.SetField( TiffTag.RESOLUTIONUNIT, ResUnit.INCH );
+				// A zero resolution writes no resolution tags.
+				if ( xRes != 0 ) {
+					tif.SetField( TiffTag.XRESOLUTION, xRes );
+					tif.SetField( TiffTag.YRESOLUTION, yRes );
+					tif.SetField( TiffTag.RESOLUTIONUNIT, ResUnit.INCH );
+				}
 				byte[] row = new byte[( w * bits + 7 ) / 8];
 				for ( int y = 0; y < h; ++y ) {
 					Array.Clear( row, 0, row.Length );
