@@ -43,11 +43,11 @@ namespace ProView {
 			if ( antibits > 4 )
 				antibits = 4;
 
-			int sample = (int)Math.Pow( antibits, 2.0 ) + 0;
+			int sample = (int)Math.Pow( antibits, 2.0 );
 			lut = new uint[sample + 1];
 			for ( int i = 0; i <= sample; ++i ) {
-				byte col = (byte)( (float)i / (float)sample * 255.0f );
-				// Builds 0xFFccccccc as alpha, red, green, blue.
+				byte col = (byte)( (float)i / sample * 255.0f );
+				// Builds 0xFFcccccc as alpha, red, green, blue.
 				lut[i] = 255u; lut[i] <<= 8;
 				lut[i] = lut[i] | col; lut[i] <<= 8;
 				lut[i] = lut[i] | col; lut[i] <<= 8;
@@ -92,7 +92,7 @@ namespace ProView {
 		private Rectangle Viewport {
 			get {
 				Point pt = splitter.Panel1.AutoScrollPosition;
-				return new Rectangle( -pt.X, -splitter.Panel1.AutoScrollPosition.Y, splitter.Panel1.ClientSize.Width, splitter.Panel1.ClientSize.Height );
+				return new Rectangle( -pt.X, -pt.Y, splitter.Panel1.ClientSize.Width, splitter.Panel1.ClientSize.Height );
 			}
 		}
 		public void ViewportChanged() {
@@ -159,18 +159,18 @@ namespace ProView {
 		/// </summary>
 		public void Buffer() {
 			int startX = Viewport.X, startY = Viewport.Y;
-			int w = Viewport.X + buffer.Width, h = Viewport.Y + buffer.Height;
-			if ( w / scale > bmd.Width || h / scale > bmd.Height )
+			int endX = Viewport.X + buffer.Width, endY = Viewport.Y + buffer.Height;
+			if ( endX / scale > bmd.Width || endY / scale > bmd.Height )
 				return; // this happens going from maximized to restored
 			bfd = buffer.LockBits( new Rectangle( 0, 0, buffer.Width, buffer.Height ), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb );
 
 			// Sample pixels in the image bits array, and write it to the buffer
 			if ( scale == 1.0f || panning )
-				BufferNN( bmd, bfd, scale, startX, startY, w, h );
+				BufferNN( bmd, bfd, scale, startX, startY, endX, endY );
 			else if ( scale > 0.5f )
-				BufferBL( bmd, bfd, scale, startX, startY, w, h );
+				BufferBL( bmd, bfd, scale, startX, startY, endX, endY );
 			else
-				BufferAA( bmd, bfd, scale, startX, startY, w, h, antibits, lut );
+				BufferAA( bmd, bfd, scale, startX, startY, endX, endY, antibits, lut );
 			buffer.UnlockBits( bfd );
 			bfd = null;
 
@@ -180,16 +180,16 @@ namespace ProView {
 		/// Writes one output row per i and reads source bytes MSB-first, so pixel x is bit
 		/// 7-(x&amp;7). A set bit is white and a clear bit is black, the order Load produces.
 		/// </summary>
-		private unsafe static void BufferNN( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int w, int h ) {
+		private unsafe static void BufferNN( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int endX, int endY ) {
 			// Nearest Neighbor
 			int index, x, y;
 			int stride = bmd.Stride;
 			byte mask;
 			byte* pixels = (byte*)bmd.Scan0.ToPointer();
 			uint* buffer = (uint*)bfd.Scan0.ToPointer();
-			for ( int i = startY; i < h; ++i ) {
+			for ( int i = startY; i < endY; ++i ) {
 				y = (int)( i / scale );
-				for ( int j = startX; j < w; ++j ) {
+				for ( int j = startX; j < endX; ++j ) {
 					x = (int)( j / scale );
 					index = y * stride + ( x >> 3 );
 					mask = (byte)( 0x80 >> ( x & 0x7 ) );
@@ -202,7 +202,7 @@ namespace ProView {
 		/// Counts set bits in an antibits square from the mapped pixel. The count is clamped at the
 		/// image edge, so edge blocks come out darker.
 		/// </summary>
-		private unsafe static void BufferAA( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int w, int h, int antibits, uint[] lut ) {
+		private unsafe static void BufferAA( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int endX, int endY, int antibits, uint[] lut ) {
 			// Area averaging of black and white pixels
 			int index, x, y, sum;
 			int stride = bmd.Stride;
@@ -210,9 +210,9 @@ namespace ProView {
 			byte mask;
 			byte* pixels = (byte*)bmd.Scan0.ToPointer();
 			uint* buffer = (uint*)bfd.Scan0.ToPointer();
-			for ( int i = startY; i < h; ++i ) {
+			for ( int i = startY; i < endY; ++i ) {
 				y = (int)( i / scale );
-				for ( int j = startX; j < w; ++j ) {
+				for ( int j = startX; j < endX; ++j ) {
 					sum = 0;
 					x = (int)( j / scale );
 					for ( int yy = y; yy < y + antibits && yy < height; ++yy ) {
@@ -231,43 +231,43 @@ namespace ProView {
 		/// Blends the four neighbouring source pixels. Used only for scales above 0.5 and below 1,
 		/// so x2 and y2 stay within one pixel of the floor.
 		/// </summary>
-		private unsafe static void BufferBL( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int w, int h ) {
+		private unsafe static void BufferBL( BitmapData bmd, BitmapData bfd, float scale, int startX, int startY, int endX, int endY ) {
 			// Bilinear Interpolation of Black and White pixels
 			int stride = bmd.Stride;
 			int index;
 			float x, y, dx, dy, dx1, dy1, result, result1;
 			int nX, nY, x2, y2;
-			byte mask, p1, p2, p3, p4, val;
+			byte shift, p1, p2, p3, p4, val;
 
 			byte* pixels = (byte*)bmd.Scan0.ToPointer();
 			uint* buffer = (uint*)bfd.Scan0.ToPointer();
-			for ( int j = startY; j < h; ++j ) {
+			for ( int j = startY; j < endY; ++j ) {
 				y = j / scale;
 				nY = (int)Math.Floor( y );
 				y2 = (int)Math.Ceiling( y );
 				dy = y - nY;
 				dy1 = 1 - dy;
-				for ( int i = startX; i < w; ++i ) {
-					x = (float)i / scale;
+				for ( int i = startX; i < endX; ++i ) {
+					x = i / scale;
 					nX = (int)Math.Floor( x );
 					x2 = (int)Math.Ceiling( x );
 					dx = x - nX;
 					dx1 = 1 - dx;
 
 					index = nY * stride + ( nX >> 3 );
-					mask = (byte)( 7 - ( nX & 0x7 ) );
-					p1 = (byte)( pixels[index] >> mask & 0x1 );
+					shift = (byte)( 7 - ( nX & 0x7 ) );
+					p1 = (byte)( pixels[index] >> shift & 0x1 );
 					index = nY * stride + ( x2 >> 3 );
-					mask = (byte)( 7 - ( x2 & 0x7 ) );
-					p2 = (byte)( pixels[index] >> mask & 0x1 );
+					shift = (byte)( 7 - ( x2 & 0x7 ) );
+					p2 = (byte)( pixels[index] >> shift & 0x1 );
 					result = p1 * dx1 + p2 * dx;
 
 					index = y2 * stride + ( nX >> 3 );
-					mask = (byte)( 7 - ( nX & 0x7 ) );
-					p3 = (byte)( pixels[index] >> mask & 0x1 );
+					shift = (byte)( 7 - ( nX & 0x7 ) );
+					p3 = (byte)( pixels[index] >> shift & 0x1 );
 					index = y2 * stride + ( x2 >> 3 );
-					mask = (byte)( 7 - ( x2 & 0x7 ) );
-					p4 = (byte)( pixels[index] >> mask & 0x1 );
+					shift = (byte)( 7 - ( x2 & 0x7 ) );
+					p4 = (byte)( pixels[index] >> shift & 0x1 );
 					result1 = p3 * dx1 + p4 * dx;
 
 					val = (byte)( 255.0f * ( result * dy1 + result1 * dy ) );
@@ -288,8 +288,8 @@ namespace ProView {
 			if ( img != null ) {
 				if ( zoomFit ) {
 					float w, h;
-					w = (float)splitter.Panel1.ClientSize.Width / (float)realWidth;
-					h = (float)splitter.Panel1.ClientSize.Height / (float)realHeight;
+					w = (float)splitter.Panel1.ClientSize.Width / realWidth;
+					h = (float)splitter.Panel1.ClientSize.Height / realHeight;
 					scale = ( w < h ) ? w : h;
 				}
 				if ( scale > 1.0f )
@@ -326,7 +326,7 @@ namespace ProView {
 			rect.Y = ( p1.Y < p2.Y ) ? p1.Y / scale : p2.Y / scale;
 
 			Point pt = new Point();
-			if ( (float)Viewport.Width / rect.Width < (float)Viewport.Height / rect.Height ) {
+			if ( Viewport.Width / rect.Width < Viewport.Height / rect.Height ) {
 				SetScale( Viewport.Width / rect.Width );
 				pt.X = (int)( rect.X * scale );
 				pt.Y = (int)( rect.Y * scale - ( Viewport.Height - rect.Height * scale ) / 2.0f );
