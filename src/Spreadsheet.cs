@@ -76,7 +76,7 @@ namespace ProView {
 			for ( ulong i = 2; i < ulong.MaxValue; ++i ) {
 				string fn = fileName + " (" + i.ToString() + ")";
 				string path = folder + "\\" + fn + extension;
-				if ( !System.IO.File.Exists( path ) )
+				if ( !File.Exists( path ) )
 					return path;
 			}
 			MessageBox.Show( "Couldn't auto number this file.\n\n" + folder + fileName + extension );
@@ -92,12 +92,11 @@ namespace ProView {
 				string folder = Path.GetDirectoryName( img.FullPath );
 				string newName = this["New File Name", r].Value.ToString();
 				string ext = Path.GetExtension( img.FileName );
-				string array = new string( Path.GetInvalidFileNameChars() );
-				foreach ( char c in array )
+				foreach ( char c in Path.GetInvalidFileNameChars() )
 					newName = newName.Replace( c.ToString(), "" );
 				string newFilePath = folder + "\\" + newName + ext;
 				if ( newName != "" && newName + ext != img.FileName ) {
-					if ( System.IO.File.Exists( newFilePath ) ) {
+					if ( File.Exists( newFilePath ) ) {
 						newFilePath = AutoNumberFile( folder, newName, ext );
 					}
 					if ( newFilePath != null ) {
@@ -110,12 +109,12 @@ namespace ProView {
 						finally {
 							// Runs even after a failure. The row is updated only if the target
 							// path now exists.
-							if ( System.IO.File.Exists( newFilePath ) ) {
+							if ( File.Exists( newFilePath ) ) {
 								img.FullPath = newFilePath;
 								// The column is read-only for the user, so it is briefly unlocked
 								// to write the new name.
 								data.Columns["File"].ReadOnly = false;
-								this["File", r].Value = img.FileName.ToString();
+								this["File", r].Value = img.FileName;
 								data.Columns["File"].ReadOnly = true;
 								this["New File Name", r].Value = null;
 							}
