@@ -32,10 +32,7 @@ namespace ProView {
 			get { return bmd; }
 		}
 		public long FileSize {
-			get {
-				FileInfo fInfo = new FileInfo(file);
-				return fInfo.Length;
-			}
+			get { return new FileInfo( file ).Length; }
 		}
 		public string FileName {
 			get { return Path.GetFileName(file); }
@@ -50,8 +47,7 @@ namespace ProView {
 		public string PrintSize {
 			get { 
 				// Print size in inches, one decimal: 2550 pixels at 300 dpi gives 8.5.
-				double pw = Math.Round( w / xRes, 1 );
-				return pw.ToString() + "×" + Math.Round( h / yRes, 1 ).ToString();
+				return Math.Round( w / xRes, 1 ).ToString() + "×" + Math.Round( h / yRes, 1 ).ToString();
 			}
 		}
 		public string Camera {
