@@ -110,8 +110,8 @@ public class MainForm : System.Windows.Forms.Form {
 		for(int i=0;i<Sheet.Rows.Count;i++) {
 			// The "reference" cell holds each row's loader; paths are compared as exact,
 			// case-sensitive strings.
-			ImgLoader d = (ImgLoader)Sheet["reference",i].Value;
-			if(file == d.FullPath) {
+			ImgLoader listed = (ImgLoader)Sheet["reference",i].Value;
+			if(file == listed.FullPath) {
 				MessageBox.Show("The file is already in the list. It won't be added.\n\n"+file);
 				return;
 			}
