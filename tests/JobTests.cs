@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ProView {
 	/// <summary>
-	/// One test a job of ../shared/JOBS.md, through the real MainForm.
+	/// One test for each thing a user does with ProView, through the real MainForm.
 	/// </summary>
 	public class JobTests : TestFolder {
 
